@@ -99,6 +99,8 @@ namespace Scoreboard
 
                 if (IsHost())
                 {
+                    // The host's own figures are the host's board, which everyone else is sent.
+                    local.FromHost = true;
                     string missing = null;
                     // The board is enabled only when every player in the room has said hello.
                     // Otherwise clients without the mod would never send a release signal, and

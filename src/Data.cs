@@ -75,13 +75,11 @@ namespace Scoreboard
 
         public List<PlayerStats> Sorted()
         {
-            // Uses the same key order as Better, so the top row matches MvpId whenever that
-            // player's impact is above zero.
-            return Players.OrderByDescending(p => p.Impact)
-                .ThenByDescending(p => p.Kills)
-                .ThenByDescending(p => p.Accuracy)
-                .ThenBy(p => p.PlayerId)
-                .ToList();
+            // Ordered by Better itself, near-tied impacts included, so the top row matches MvpId
+            // whenever that player's impact is above zero.
+            List<PlayerStats> rows = new List<PlayerStats>(Players);
+            rows.Sort((a, b) => a == b ? 0 : Better(a, b) ? -1 : 1);
+            return rows;
         }
 
         // Column-of-arrays for the RPC.

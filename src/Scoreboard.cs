@@ -12,7 +12,7 @@ namespace Scoreboard
     [BepInDependency("com.willis.rounds.unbound")]
     // RWF wraps the game's own ShowConclusionPanel, not the one the stats hook into, so ours
     // has to load after it to end up in that stack.
-    [BepInDependency("io.olavim.rounds.rwf", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("io.olavim.rounds.rwf", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(ModId, ModName, Version)]
     [BepInProcess("Rounds.exe")]
     public class Scoreboard : BaseUnityPlugin
