@@ -32,7 +32,6 @@ namespace UnityEngine
         public static Color magenta { get { return new Color(1f, 0f, 1f); } }
 
         public static Color operator *(Color c, float f) { return new Color(c.r * f, c.g * f, c.b * f, c.a * f); }
-        public override string ToString() { return $"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})"; }
     }
 
     public struct Color32
