@@ -20,6 +20,7 @@ public static class Host
 
     static readonly List<Client> clients = new();
     static int sentSeen, rooms;
+    static bool rwfInstalled;
     static Transform? shown;
 
     // What the game and BepInEx do at start: the game's managers, then the plugin's own object,
@@ -29,6 +30,7 @@ public static class Host
         var game = new GameObject("Game");
         game.AddComponent<GameManager>();
         game.AddComponent<PlayerManager>();
+        rwfInstalled = rwf;
         if (rwf) Assembly.Load("RWF");
         new GameObject("BepInEx_Manager").AddComponent<Scoreboard.Scoreboard>();
         Step();
@@ -132,7 +134,7 @@ public static class Host
         Trigger(GameModeHooks.HookGameEnd);
         Console.WriteLine($"game end released after {Time.realtimeSinceStartup - start:0.00} s");
         GameManager.instance.isPlaying = false;
-        if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "RWF")) Victory.Open();
+        if (rwfInstalled) Victory.Open();
     }
 
     public static void Choose(string choice) => Victory.Choose(choice);

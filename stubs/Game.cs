@@ -95,9 +95,9 @@ public class Gun : MonoBehaviour
     public ProjectileHit Fire()
     {
         var bullet = new GameObject("Bullet");
-        bullet.AddComponent<ProjectileHit>();
+        var hit = bullet.AddComponent<ProjectileHit>();
         BulletInit(bullet);
-        return bullet.GetComponent<ProjectileHit>();
+        return hit;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
