@@ -52,6 +52,7 @@ namespace Scoreboard
         RectTransform? countdownFill;
         TextMeshProUGUI? countdownText;
         Coroutine? anim;
+        Coroutine? autoHide;
         readonly List<CanvasGroup> rowGroups = new List<CanvasGroup>();
         float shownAt;
         float duration;
@@ -143,7 +144,7 @@ namespace Scoreboard
                 Show(fake, shownFor);
                 // Runs even if Show logged a failure and hid the board. The timer is started on
                 // the same instance that Build used.
-                Instance?.StartCoroutine(Instance!.AutoHide(shownFor));
+                if (Instance != null) Instance.autoHide = Instance.StartCoroutine(Instance.AutoHide(shownFor));
             }
             catch (Exception e)
             {
@@ -166,6 +167,8 @@ namespace Scoreboard
             // The fonts may be missing - build anyway, the text falls back to TMP's default.
             EnsureCanvas();
             ClearPanel();
+            // A new board cancels an earlier preview's timer, so that timer can't hide this board.
+            if (autoHide != null) StopCoroutine(autoHide);
 
             // Keeping the duration at 0.5 s or more stops Tick from dividing by zero when it works
             // out the bar width.
