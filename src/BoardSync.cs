@@ -260,8 +260,8 @@ namespace Scoreboard
                         // Uses the newest board, not the board for round, because the last round's
                         // board may not have arrived. That board still carries the host's final
                         // settings.
-                        BoardData host2 = LatestHostBoard();
-                        if (host2 != null) { show = track = host2.FinalEnabled; duration = host2.FinalDuration; }
+                        BoardData fromHost = LatestHostBoard();
+                        if (fromHost != null) { show = track = fromHost.FinalEnabled; duration = fromHost.FinalDuration; }
                         else if (HostHasMod()) { track = true; show = Scoreboard.ShowFinal.Value; duration = d; }
                     }
                     duration = Mathf.Clamp(duration, MinDuration, MaxFinalDuration);
