@@ -471,7 +471,7 @@ namespace Scoreboard
                 // When the local player is null, -1 is added. It matches no Photon actor number.
                 modActors.Add(me);
                 if (!PhotonNetwork.OfflineMode && PhotonNetwork.InRoom)
-                    NetworkingManager.RPC_Others(typeof(BoardSync), nameof(RPCA_Hello), me, "1.0.0");
+                    NetworkingManager.RPC_Others(typeof(BoardSync), nameof(RPCA_Hello), me, Scoreboard.Version);
             }
             catch { }
         }
