@@ -109,11 +109,10 @@ namespace Scoreboard
                     local.Duration = Mathf.Clamp(Scoreboard.Duration.Value, MinDuration, MaxDuration);
                     if (Scoreboard.Enabled.Value && !local.Enabled)
                         Scoreboard.Log.LogWarning("Scoreboard skipped this round: " + missing + " doesn't have the Scoreboard mod.");
-                    string missingFinal;
                     // The final card depends on missing being null, which means the round board's
                     // check passed. The second check only repeats it.
                     local.FinalEnabled = Scoreboard.ShowFinal.Value && missing == null
-                        && EveryoneHasMod(out missingFinal);
+                        && EveryoneHasMod(out _);
                     local.FinalDuration = Mathf.Clamp(Scoreboard.FinalDuration.Value, MinDuration, MaxFinalDuration);
                     NetworkingManager.RPC(typeof(BoardSync), nameof(RPCA_Board), local.Pack());
                 }
@@ -144,8 +143,7 @@ namespace Scoreboard
                     if (host)
                     {
                         board = mine;
-                        bool enabled = board != null && board.Enabled;
-                        track = show = enabled;
+                        track = show = board != null && board.Enabled;
                         duration = board != null ? board.Duration : 5f;
                         // When the board is off, the host still sends a release so a client
                         // holding on a late or stale board doesn't sit out its timeout.
