@@ -264,11 +264,11 @@ namespace Scoreboard
 
         private static void N_Idle(EmoteFrame f, float t)
         {
-            float noise = Frac(t);
-            Eyes blink = noise > 0.15f && noise < 0.35f ? Eyes.LookL : noise > 0.62f && noise < 0.8f ? Eyes.LookR : Eyes.Normal;
+            float p = Frac(t);
+            Eyes look = p > 0.15f && p < 0.35f ? Eyes.LookL : p > 0.62f && p < 0.8f ? Eyes.LookR : Eyes.Normal;
             Arm(f.ArmL, -1, 15 + 4 * Sn(t), 10);
             Arm(f.ArmR, 1, 15 + 4 * Sn(t), 10);
-            f.Eyes = BlinkEyes(t, blink); f.Lift = 0.04f * Sn(t);
+            f.Eyes = BlinkEyes(t, look); f.Lift = 0.04f * Sn(t);
         }
 
         private static void N_Tap(EmoteFrame f, float t)
